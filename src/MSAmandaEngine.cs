@@ -418,10 +418,9 @@ namespace MSAmanda.Core
                                         // last key.
                                         if (pep.Count >= _maxRank && pep.Last().Key < _matchForScore.Key) continue;
                                         pep.Add(_matchForScore.Key, _matchForScore.Value);
-                                        // Trims the list while it holds _maxRank or more entries,
-                                        // so after a merge it never holds more than _maxRank - 1
-                                        // scores; with _maxRank 5 it keeps at most four.
-                                        while (pep.Count >= _maxRank)
+                                        // Trims the list while it holds more than _maxRank entries,
+                                        // so after a merge it holds at most _maxRank scores.
+                                        while (pep.Count > _maxRank)
                                             pep.Remove(pep.Last().Key);
                                     }
                                     else

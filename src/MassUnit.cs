@@ -1,0 +1,8 @@
+namespace MSAmanda.Core
+{
+    public enum MassUnit
+    {
+        PPM,
+        DA
+    }
+}
