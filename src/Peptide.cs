@@ -73,11 +73,11 @@ namespace MSAmanda.Core
             InstrumentSetting setting, double minMz, double maxMz, bool useMonoisotopicMass,
             string maxAllowedChargeState)
         {
-            double _mass(string chemical) => ChemicalUtils.Chemicals[chemical].Mass(useMonoisotopicMass);
+            double mass(string chemical) => ChemicalUtils.Chemicals[chemical].Mass(useMonoisotopicMass);
             var _proton = ChemicalUtils.Chemicals["p"].MonoMass;
             var _water = ChemicalUtils.WaterMass(useMonoisotopicMass);
             var _ammonia = ChemicalUtils.AmmoniaMass(useMonoisotopicMass);
-            var _carbonMonoxide = _mass("C") + _mass("O");
+            var _carbonMonoxide = mass("C") + mass("O");
             var _noLoss = new List<double>();
             var _withLoss = new List<IonWithNL>();
             var _maxCharge = Math.Max(1, Math.Min(charge - 1, int.Parse(maxAllowedChargeState.Trim(' ', '+'))));
@@ -102,20 +102,20 @@ namespace MSAmanda.Core
                 else _noLoss.Add(mz);
             }
 
-            double _modificationMass(int index) =>
+            double modificationMass(int index) =>
                 modifications[index] == null ? 0 : modifications[index].Mass(useMonoisotopicMass);
-            List<double> _losses(int from, int to) => Enumerable.Range(from, to - from + 1)
+            List<double> neutralLosses(int from, int to) => Enumerable.Range(from, to - from + 1)
                 .Where(index => modifications[index] != null && modifications[index].NeutralLoss != 0)
                 .Select(index => modifications[index].NeutralLoss).ToList();
 
             var _total = GetResidueMass(sequence, modifications, useMonoisotopicMass);
-            var _prefix = _modificationMass(0);
+            var _prefix = modificationMass(0);
             for (int i = 1; i < sequence.Length; i++)
             {
-                _prefix += ChemicalUtils.AminoAcids[sequence[i - 1]].Mass(useMonoisotopicMass) + _modificationMass(i);
+                _prefix += ChemicalUtils.AminoAcids[sequence[i - 1]].Mass(useMonoisotopicMass) + modificationMass(i);
                 var _suffix = _total - _prefix;
-                var _prefixLosses = _losses(0, i);
-                var _suffixLosses = _losses(i + 1, sequence.Length + 1);
+                var _prefixLosses = neutralLosses(0, i);
+                var _suffixLosses = neutralLosses(i + 1, sequence.Length + 1);
                 for (int z = 1; z <= _maxCharge; z++)
                 {
                     var _b = (_prefix + z * _proton) / z;
@@ -123,9 +123,9 @@ namespace MSAmanda.Core
                     if (setting.UseAIons) addIon(_b - _carbonMonoxide / z, z, _prefixLosses);
                     if (setting.UseBIons) addIon(_b, z, _prefixLosses);
                     if (setting.UseCIons) addIon(_b + _ammonia / z, z, _prefixLosses);
-                    if (setting.UseXIons) addIon(_y + (_carbonMonoxide - 2 * _mass("H")) / z, z, _suffixLosses);
+                    if (setting.UseXIons) addIon(_y + (_carbonMonoxide - 2 * mass("H")) / z, z, _suffixLosses);
                     if (setting.UseYIons) addIon(_y, z, _suffixLosses);
-                    if (setting.UseZIons) addIon(_y - (_ammonia - _mass("H")) / z, z, _suffixLosses);
+                    if (setting.UseZIons) addIon(_y - (_ammonia - mass("H")) / z, z, _suffixLosses);
                 }
             }
 
