@@ -339,7 +339,7 @@ namespace MSAmanda.Core
 
             // In the second round one spectrum ID can appear in several results, one per
             // multiplexed precursor. They are merged here, and for a repeated precursor m/z the
-            // first entry wins.
+            // first entry with matches wins.
             if (second)
             {
                 var grouped = searchResults.GroupBy(r => r.SpectrumId);
@@ -350,8 +350,8 @@ namespace MSAmanda.Core
                     {
                         foreach (var presult in grMergedRes.Scores)
                         {
-                            if (!_mergedRes.Scores.ContainsKey(presult.Key))
-                                _mergedRes.Scores.Add(presult.Key, presult.Value);
+                            if (!_mergedRes.Scores.TryGetValue(presult.Key, out var _kept) || !_kept.Any())
+                                _mergedRes.Scores[presult.Key] = presult.Value;
                         }
                     }
 

@@ -14,7 +14,7 @@ namespace MSAmanda.Core.Tests
         {
             ['A'] = 71.03711, ['D'] = 115.02694, ['E'] = 129.04259, ['F'] = 147.06841, ['G'] = 57.02146,
             ['I'] = 113.08406, ['K'] = 128.09496, ['L'] = 113.08406, ['P'] = 97.05276, ['R'] = 156.10111,
-            ['S'] = 87.03203, ['T'] = 101.04768, ['V'] = 99.06841, ['Y'] = 163.06333
+            ['S'] = 87.03203, ['T'] = 101.04768, ['V'] = 99.06841, ['W'] = 186.07931, ['Y'] = 163.06333
         };
         private const double Water = 18.01056;
         private const double Proton = 1.00728;
@@ -173,6 +173,15 @@ namespace MSAmanda.Core.Tests
             var second = Assert.Single(results.ResultsSecondSearchTarget);
             Assert.Equal(PrecursorMz("VLSDAGFYR"), second.Key);
             Assert.Equal(new[] { "VLSDAGFYR" }, RankOne(second.Value));
+
+            // An MS1 peak of unknown charge is tried at charges 2 and 3; the empty charge-2 result
+            // at the same m/z must not hide the charge-3 match.
+            var tripleMz = (PrecursorMz("VLSDAGFYRGGWLK") * 2 + Proton) / 3;
+            var spectrum2 = SpectrumOf(2, "PEPTIDEK", "VLSDAGFYRGGWLK");
+            spectrum2.PrecursorsPeaks.Add(new AMassCentroid { Position = tripleMz, Intensity = 1000 });
+            var second2 = Assert.Single(engine.PerformSearch(new List<Spectrum> { spectrum2 })[2].ResultsSecondSearchTarget);
+            Assert.Equal(tripleMz, second2.Key);
+            Assert.Equal(new[] { "VLSDAGFYRGGWLK" }, RankOne(second2.Value));
         }
     }
 }
