@@ -271,11 +271,9 @@ namespace MSAmanda.Core
         private List<Result> IdentifyPeptides(List<Spectrum> spectraMultiplexed,
             Enzyme enz, FastaDBFile fastaDB, bool second)
         {
-            // The core percentage is passed through unchanged as the thread limit of the search.
-            var maxThreadsForCurrentNode = _useCoresPercentage;
             MSAmanda _search = new MSAmanda(fastaDB, _amandaDbDirectory, _nodeScratchDirectory,
                 enz, _missedCleavages, spectraMultiplexed, _useDecoySearch, _maxRank,
-                maxThreadsForCurrentNode, _myModifs, _ms1Tolerance, _ms2Tolerance,
+                _useCoresPercentage, _myModifs, _ms1Tolerance, _ms2Tolerance,
                 _maxNumberProteins, _performDeisotoping, _maxNumberNeutralLoss,
                 _maxNumberNeutralLossModifications, _maxMultiplePrec, _maxNumberModSites,
                 _minimumPepLength, _maximumPepLength, _maxNoModifs, _maxNoDynModifs,
@@ -296,9 +294,7 @@ namespace MSAmanda.Core
             if (successful)
             {
                 // resort, cut off, and remove targets with scores of 0 and 1
-                var _fileOrg = fastaDB.FastaTarget.FullPath;
-
-                return FinalizeResults(_searchResults, _fileOrg, second);
+                return FinalizeResults(_searchResults, fastaDB.FastaTarget.FullPath, second);
             }
             else
             {
@@ -465,7 +461,7 @@ namespace MSAmanda.Core
 
             // Caps the parallelism of the cleaning step at 75% of the logical processors, rounded
             // up; with 8 processors that is 6.
-            var po = new ParallelOptions { MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * 0.75 * 1)) };
+            var po = new ParallelOptions { MaxDegreeOfParallelism = Convert.ToInt32(Math.Ceiling(Environment.ProcessorCount * 0.75)) };
             Parallel.ForEach(resultsCollection.Keys, po, _currentId =>
                 {
                     // The spectrum cleaning runs in parallel across spectra. Each call writes
@@ -504,7 +500,7 @@ namespace MSAmanda.Core
                 // A peak whose charge lies in the second-search charge range is searched only at
                 // that charge. Any other peak, including one with an unknown charge, is tried at
                 // every charge in the range.
-                if (global::MSAmanda.Utils.HelperMethods.IsBetweenIncludeBounds(_mmc.Charge, _ssChargeStatesStartEnd[0], _ssChargeStatesStartEnd[1]))
+                if (HelperMethods.IsBetweenIncludeBounds(_mmc.Charge, _ssChargeStatesStartEnd[0], _ssChargeStatesStartEnd[1]))
                 {
                     // With _excludeFirstPrecursor set, the first search's own precursor, matching
                     // within 0.0001 m/z and at the same charge, is not searched again.
@@ -587,8 +583,7 @@ namespace MSAmanda.Core
             if (!resultsCollection.TryGetValue(originalSpectrumID, out var matches)) return null;
 
             var _spNew = matches.Spectrum.CloneForSS();
-            SpectrumMatchesCollection _pmr = resultsCollection[originalSpectrumID];
-            var _m = this.GetBestMatchForSpectrumCleaner(_pmr);
+            var _m = this.GetBestMatchForSpectrumCleaner(matches);
             // With no usable best match, the cloned spectrum is returned uncleaned and still goes
             // to the second search.
             if (_m == null) return _spNew;
