@@ -396,7 +396,7 @@ namespace MSAmanda.Core
                     {
                         foreach (var matchForPMZ in _processResult.Scores)
                         {
-                            if (!_mergeResults.Scores.TryGetValue(matchForPMZ.Key, out var pep))
+                            if (!_mergeResults.Scores.TryGetValue(matchForPMZ.Key, out var _mergedForPMZ))
                             {
                                 _mergeResults.Scores.Add(matchForPMZ.Key, matchForPMZ.Value);
                             }
@@ -404,20 +404,20 @@ namespace MSAmanda.Core
                             {
                                 // Candidate counts from each FASTA file add up for the same
                                 // precursor m/z, so the total covers every database searched.
-                                pep.NumberOfPeptideCandidates += matchForPMZ.Value.NumberOfPeptideCandidates;
+                                _mergedForPMZ.NumberOfPeptideCandidates += matchForPMZ.Value.NumberOfPeptideCandidates;
                                 foreach (var _matchForScore in matchForPMZ.Value)
                                 {
-                                    if (!pep.TryGetValue(_matchForScore.Key, out var p))
+                                    if (!_mergedForPMZ.TryGetValue(_matchForScore.Key, out var _mergedPeptides))
                                     {
                                         // The incoming score is skipped when the list is already
                                         // full and the incoming score is greater than the current
                                         // last key.
-                                        if (pep.Count >= _maxRank && pep.Last().Key < _matchForScore.Key) continue;
-                                        pep.Add(_matchForScore.Key, _matchForScore.Value);
+                                        if (_mergedForPMZ.Count >= _maxRank && _mergedForPMZ.Last().Key < _matchForScore.Key) continue;
+                                        _mergedForPMZ.Add(_matchForScore.Key, _matchForScore.Value);
                                         // Trims the list while it holds more than _maxRank entries,
                                         // so after a merge it holds at most _maxRank scores.
-                                        while (pep.Count > _maxRank)
-                                            pep.Remove(pep.Last().Key);
+                                        while (_mergedForPMZ.Count > _maxRank)
+                                            _mergedForPMZ.Remove(_mergedForPMZ.Last().Key);
                                     }
                                     else
                                     {
@@ -428,14 +428,14 @@ namespace MSAmanda.Core
                                             // are merged by their protein references instead of
                                             // being listed twice; otherwise the peptide is
                                             // appended to that score's list.
-                                            _keep = Peptide.FindEquivalent(p, _processThisPep);
+                                            _keep = Peptide.FindEquivalent(_mergedPeptides, _processThisPep);
                                             if (_keep != null)
                                             {
                                                 _keep.MergeProteinReferencesFrom(_processThisPep);
                                             }
                                             else
                                             {
-                                                p.Add(_processThisPep);
+                                                _mergedPeptides.Add(_processThisPep);
                                             }
                                         }
                                     }
@@ -669,18 +669,18 @@ namespace MSAmanda.Core
                         // The starting value of 100 is larger than any difference inside the MS2
                         // tolerance window, so the first candidate always replaces it.
                         double _precision = 100;
-                        double _precursorMz = 0;
+                        double _closestIon = 0;
                         foreach (var candidate in _pIonCandidates)
                         {
                             var _diff = Math.Abs(_mzY1 - candidate);
                             if (_diff < _precision)
                             {
                                 _precision = _diff;
-                                _precursorMz = candidate;
+                                _closestIon = candidate;
                             }
                         }
 
-                        _ionsList.Remove(_precursorMz);
+                        _ionsList.Remove(_closestIon);
                     }
                 }
                 
@@ -748,32 +748,32 @@ namespace MSAmanda.Core
 
             //select the longest peptides --> more sequence info and i assume it originated less likely from 
             //random hits
-            var _maxLength = maxScorePeptide[0];
+            var _best = maxScorePeptide[0];
             for (int index = 1; index < maxScorePeptide.Count; index++)
             {
-                Peptide max = maxScorePeptide[index];
-                if (max.Sequence.Length != _maxLength.Sequence.Length)
+                Peptide candidate = maxScorePeptide[index];
+                if (candidate.Sequence.Length != _best.Sequence.Length)
                 {
-                    if (max.Sequence.Length > _maxLength.Sequence.Length)
-                        _maxLength = max;
+                    if (candidate.Sequence.Length > _best.Sequence.Length)
+                        _best = candidate;
                     continue;
                 }
-                else if (max.MissedCleavages != _maxLength.MissedCleavages)
+                else if (candidate.MissedCleavages != _best.MissedCleavages)
                 {
-                    if (max.MissedCleavages < _maxLength.MissedCleavages)
-                        _maxLength = max;
+                    if (candidate.MissedCleavages < _best.MissedCleavages)
+                        _best = candidate;
                 }
                 else
                 {
-                    var _less = SequenceComparer.Compare(max.Sequence, _maxLength.Sequence);
+                    var _less = SequenceComparer.Compare(candidate.Sequence, _best.Sequence);
                     if (_less == 0) continue;
 
                     if (_less < 0)
-                        _maxLength = max;
+                        _best = candidate;
                 }
             }
 
-            return new KeyValuePair<double, Peptide>(usedScore, _maxLength);
+            return new KeyValuePair<double, Peptide>(usedScore, _best);
         }
 
         private List<AMassCentroid> AddSinglePeakWithAllCharges(AMassCentroid massCentroid)
