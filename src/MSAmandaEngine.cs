@@ -342,9 +342,9 @@ namespace MSAmanda.Core
                 foreach (var grResults in grouped)
                 {
                     Result _mergedRes = new Result { SpectrumId = grResults.Key, Scores = new Dictionary<double, PrecursorResults>() };
-                    foreach (Result grMergedRes in grResults)
+                    foreach (Result grResult in grResults)
                     {
-                        foreach (var presult in grMergedRes.Scores)
+                        foreach (var presult in grResult.Scores)
                         {
                             if (!_mergedRes.Scores.TryGetValue(presult.Key, out var _kept) || !_kept.Any())
                                 _mergedRes.Scores[presult.Key] = presult.Value;
@@ -470,7 +470,7 @@ namespace MSAmanda.Core
                     if (_cleanedSpectrum != null)
                     {
                         var _precursorsPeaks = resultsCollection[_currentId].Spectrum.PrecursorsPeaks;
-                        spectraMultiplexedBag.Add(ExtractSpectrasForSpectra(_cleanedSpectrum, _precursorsPeaks));
+                        spectraMultiplexedBag.Add(ExtractSpectraForSpectrum(_cleanedSpectrum, _precursorsPeaks));
                     }
                 });
             // ConcurrentBag has no order, so the order of the second-round spectra varies from run
@@ -481,7 +481,7 @@ namespace MSAmanda.Core
         }
 
 
-        private List<Spectrum> ExtractSpectrasForSpectra(Spectrum spectrum,
+        private List<Spectrum> ExtractSpectraForSpectrum(Spectrum spectrum,
             List<AMassCentroid> ms1Peaks)
         {
             List<Spectrum> ret = new List<Spectrum>();
@@ -908,8 +908,8 @@ namespace MSAmanda.Core
                     var len = pepList.Count;
                     while (--len >= 0)
                     {
-                        var f = pepList[len];
-                        var _row = f.ToString() + "\t" + "score" + "\t" + (-10 * Math.Log10(scoreTarget));
+                        var peptide = pepList[len];
+                        var _row = peptide.ToString() + "\t" + "score" + "\t" + (-10 * Math.Log10(scoreTarget));
                         _row += "\t" + "FS" + "\t";
                         this.SendAndLogMessage(_row);
                     }
@@ -919,9 +919,9 @@ namespace MSAmanda.Core
             if (sp.ResultsSecondSearchTarget.Any())
             {
                 var matchesForPMZ = sp.ResultsSecondSearchTarget;
-                foreach (var pep in matchesForPMZ)
+                foreach (var kvMz in matchesForPMZ)
                 {
-                    var _scores = pep.Value;
+                    var _scores = kvMz.Value;
                     var scores = _scores.Keys.ToArray();
                     foreach (var scoreTarget in scores)
                     {
@@ -929,8 +929,8 @@ namespace MSAmanda.Core
                         var len = pepList.Count;
                         while (--len >= 0)
                         {
-                            var f = pepList[len];
-                            var _row = f.ToString() + "\t" + "score" + "\t" + (-10 * Math.Log10(scoreTarget));
+                            var peptide = pepList[len];
+                            var _row = peptide.ToString() + "\t" + "score" + "\t" + (-10 * Math.Log10(scoreTarget));
                             _row += "\t" + "SS" + "\t";
                             this.SendAndLogMessage(_row);
                         }
@@ -965,17 +965,17 @@ namespace MSAmanda.Core
             {
                 Dictionary<double, PrecursorResults> allDecoyMatches = new Dictionary<double, PrecursorResults>();
                 var allkeys = sp.ResultsSecondSearchTarget.Keys.ToArray();
-                foreach (var kvp in allkeys) 
+                foreach (var mz in allkeys) 
                 {
-                    var prTargets = sp.ResultsSecondSearchTarget[kvp];
+                    var prTargets = sp.ResultsSecondSearchTarget[mz];
                     this.doDecomposeDecoyMatches(prTargets, _targetToDecoyFastaFilesMapper, false, 
                         out var decoys);
                     if(decoys.Any())
-                        allDecoyMatches.Add(kvp, decoys);
+                        allDecoyMatches.Add(mz, decoys);
 
                     // A precursor whose targets were all decoy-only is removed from the
                     // second-search targets.
-                    if (!prTargets.Any()) sp.ResultsSecondSearchTarget.Remove(kvp);
+                    if (!prTargets.Any()) sp.ResultsSecondSearchTarget.Remove(mz);
                 }
 
                 sp.ResultsSecondSearchDecoy = allDecoyMatches;
